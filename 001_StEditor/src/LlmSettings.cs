@@ -1014,7 +1014,7 @@ SYS.TOGGLE(I:BOOL, Reset:BOOL -> Q:BOOL)
         var lines = new List<string>
         {
             "[llm]",
-            "Active=" + ActiveModel,
+            "Active=" + Escape(ActiveModel),
             "TimeoutSec=" + TimeoutSec,
             "MaxTokens=" + MaxTokens,
             "",
@@ -1026,21 +1026,21 @@ SYS.TOGGLE(I:BOOL, Reset:BOOL -> Q:BOOL)
             "Session=" + (SessionSaveEnabled ? "1" : "0"),
             "ShowLogPanel=" + (ShowLogPanel ? "1" : "0"),
             "AutoHideErrorsPanel=" + (AutoHideErrorsPanel ? "1" : "0"),
-            "OwenPath=" + OwenPath,
-            "Theme=" + Theme,
+            "OwenPath=" + Escape(OwenPath),
+            "Theme=" + Escape(Theme),
             ""
         };
 
         foreach (var model in Models)
         {
             lines.Add("[model]");
-            lines.Add("Name=" + model.Name);
-            lines.Add("BaseUrl=" + model.BaseUrl);
-            lines.Add("Model=" + model.Model);
-            lines.Add("Credential=" + model.ProtectedResource);
+            lines.Add("Name=" + Escape(model.Name));
+            lines.Add("BaseUrl=" + Escape(model.BaseUrl));
+            lines.Add("Model=" + Escape(model.Model));
+            lines.Add("Credential=" + Escape(model.ProtectedResource));
             // Keys are passed through KeyVault.Reprotect on every save.
             var protectedKey = KeyVault.Reprotect(model.KeyEnc);
-            lines.Add("ApiKey=" + protectedKey);
+            lines.Add("ApiKey=" + Escape(protectedKey));
             // The counters can be updated from other threads. Interlocked.Read gives an untorn
             // 64-bit read and requires them to stay fields.
             lines.Add("UsageRequests=" + Interlocked.Read(ref model.UsageRequests));

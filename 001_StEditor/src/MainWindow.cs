@@ -957,6 +957,19 @@ public partial class MainWindow : Window
         return FindDescendant<TextEditor>(hosted);
     }
 
+    /// <summary>Первый элемент типа T в визуальном дереве под root (обход в глубину).</summary>
+    private static T? FindDescendant<T>(DependencyObject root) where T : DependencyObject
+    {
+        int count = VisualTreeHelper.GetChildrenCount(root);
+        for (int i = 0; i < count; i++)
+        {
+            var child = VisualTreeHelper.GetChild(root, i);
+            if (child is T match) return match;
+            if (FindDescendant<T>(child) is { } nested) return nested;
+        }
+        return null;
+    }
+
     private static readonly Lazy<ICSharpCode.AvalonEdit.Highlighting.IHighlightingDefinition?> OneMonokaiHighlighting =
         new(OneMonokaiSyntaxHighlighting.Create);
 

@@ -8,14 +8,15 @@ public static class UpdateConfig
     private const string MetadataKey = "UpdateServerUrl";
 
     /// <summary>Server URL from assembly metadata `UpdateServerUrl`.</summary>
-    public static string ServerUrl { get; } = ReadServerUrl();
+    public static string ServerUrl { get; } = ReadMetadata(MetadataKey);
 
     /// <summary>
     /// False when the metadata entry is absent or blank.
     /// </summary>
     public static bool Configured => !string.IsNullOrWhiteSpace(ServerUrl);
 
-    private static string ReadServerUrl()
+    /// <summary>Значение метаданных сборки по ключу (издание читает так же — <see cref="AppEdition"/>).</summary>
+    internal static string ReadMetadata(string key)
     {
         try
         {
@@ -29,7 +30,7 @@ public static class UpdateConfig
             foreach (var meta in assembly.GetCustomAttributes<AssemblyMetadataAttribute>())
             {
                 // The key is matched case-insensitively, and the first match wins.
-                if (string.Equals(meta.Key, MetadataKey, StringComparison.OrdinalIgnoreCase))
+                if (string.Equals(meta.Key, key, StringComparison.OrdinalIgnoreCase))
                 {
                     // Whitespace and trailing slashes are removed, so values with and without a
                     // final "/" give the same URL.

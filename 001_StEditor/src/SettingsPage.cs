@@ -1,0 +1,8 @@
+namespace StEditor;
+
+/// <summary>Страница окна настроек: нейросеть или общие.</summary>
+public enum SettingsPage
+{
+    Llm,
+    General
+}
