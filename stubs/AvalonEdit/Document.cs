@@ -37,8 +37,12 @@ public sealed class TextDocument
     public string Text
     {
         get => _box.Text;
-        // Через Replace замена всего текста остаётся в истории отмены.
-        set => Replace(0, TextLength, value ?? "");
+        set
+        {
+            // Через Replace замена всего текста остаётся в истории отмены; курсор — в начало.
+            Replace(0, TextLength, value ?? "");
+            _box.Select(0, 0);
+        }
     }
 
     public int TextLength => _box.Text.Length;

@@ -98,6 +98,7 @@ public sealed class LlmStubServer : IDisposable
     /// <summary>Код из блока ```st с заданием в комментарии, иначе последнее слово запроса.</summary>
     public static string Answer(string prompt)
     {
+        prompt = prompt.ReplaceLineEndings("\n");
         var start = prompt.IndexOf("```st\n", StringComparison.Ordinal);
         var end = start < 0 ? -1 : prompt.IndexOf("```", start + 6, StringComparison.Ordinal);
         if (end < 0)
