@@ -9,8 +9,7 @@ namespace System.Security.Cryptography;
 
 internal enum DataProtectionScope
 {
-    CurrentUser,
-    LocalMachine
+    CurrentUser
 }
 
 internal static class ProtectedData
