@@ -2,7 +2,7 @@ namespace StEditor
 {
     public sealed class LlmModelEntry
     {
-        public string Name               = "";
+        public string Name { get; set; } = "";
         public string BaseUrl            = "";
         public string Model              = "";
         /// <summary>
@@ -15,7 +15,7 @@ namespace StEditor
         public long   UsageRequests;
         public long   UsageBytes;
         // модель выбрана по умолчанию
-        public bool   IsDefault;
+        public bool   IsDefault { get; set; }
 
         // Встроенный ключ bothub KeyPlain отдаёт только после активации;
         // до активации возвращается пустая строка.

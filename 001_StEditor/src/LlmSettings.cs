@@ -637,7 +637,7 @@ SYS.TOGGLE(I:BOOL, Reset:BOOL -> Q:BOOL)
     public LlmSettings Clone()
     {
         // MemberwiseClone would share the Models list, so it is rebuilt with fresh entries.
-        // UsageRequests and UsageBytes are not copied and start at their defaults in the clone.
+        // UsageRequests and UsageBytes are copied along with the rest of each entry.
         var result = (LlmSettings)MemberwiseClone();
         result.Models = Models.Select(model => new LlmModelEntry
         {
@@ -646,6 +646,8 @@ SYS.TOGGLE(I:BOOL, Reset:BOOL -> Q:BOOL)
             Model = model.Model,
             KeyEnc = model.KeyEnc,
             ProtectedResource = model.ProtectedResource,
+            UsageRequests = Interlocked.Read(ref model.UsageRequests),
+            UsageBytes = Interlocked.Read(ref model.UsageBytes),
             IsDefault = model.IsDefault
         }).ToList();
         return result;
@@ -654,7 +656,7 @@ SYS.TOGGLE(I:BOOL, Reset:BOOL -> Q:BOOL)
     public void CopyFrom(LlmSettings source)
     {
         // Fresh entries are made here so later edits to source's models do not leak into this
-        // instance. Usage counters are not carried over.
+        // instance. Usage counters are carried over with them.
         Models = source.Models.Select(model => new LlmModelEntry
         {
             Name = model.Name,
@@ -662,6 +664,8 @@ SYS.TOGGLE(I:BOOL, Reset:BOOL -> Q:BOOL)
             Model = model.Model,
             KeyEnc = model.KeyEnc,
             ProtectedResource = model.ProtectedResource,
+            UsageRequests = Interlocked.Read(ref model.UsageRequests),
+            UsageBytes = Interlocked.Read(ref model.UsageBytes),
             IsDefault = model.IsDefault
         }).ToList();
         ActiveModel = source.ActiveModel;

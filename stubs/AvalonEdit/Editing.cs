@@ -2,7 +2,6 @@
 // the text area is a WPF TextBox, so clipboard and undo commands work on it as they are.
 using System.Windows.Controls;
 using System.Windows.Media;
-using ICSharpCode.AvalonEdit.Document;
 using ICSharpCode.AvalonEdit.Rendering;
 
 namespace ICSharpCode.AvalonEdit.Editing;
@@ -15,7 +14,9 @@ public class TextArea : TextBox
         AcceptsTab = true;
         HorizontalScrollBarVisibility = ScrollBarVisibility.Auto;
         VerticalScrollBarVisibility = ScrollBarVisibility.Auto;
-        TextView = new TextView(new TextDocument(this));
+        // Как в AvalonEdit, выделение видно и без фокуса (например, пока открыт поиск).
+        IsInactiveSelectionHighlightEnabled = true;
+        TextView = new TextView(this);
         Caret = new Caret(this);
     }
 

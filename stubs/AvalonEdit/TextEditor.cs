@@ -1,5 +1,6 @@
 // STAND-IN for ICSharpCode.AvalonEdit.TextEditor (the AvalonEdit package is not served here):
-// a TextBox-based editor with the members StEditor calls. Syntax highlighting is kept but not drawn.
+// a TextBox-based editor with the members StEditor calls. Syntax highlighting is kept but not drawn;
+// background renderers are drawn on a layer over the text.
 using System.Windows.Controls;
 using System.Windows.Data;
 using System.Windows.Media;
@@ -18,13 +19,25 @@ public class TextEditor : ContentControl
         TextArea.SetBinding(BackgroundProperty, new Binding(nameof(Background)) { Source = this });
         TextArea.SetBinding(ForegroundProperty, new Binding(nameof(Foreground)) { Source = this });
         FontFamily = new FontFamily("Consolas");
-        Content = TextArea;
+        Content = new Grid { Children = { TextArea, TextArea.TextView } };
         Document.TextChanged += (_, _) => IsModified = true;
     }
 
     public TextArea TextArea { get; }
 
     public TextDocument Document { get; }
+
+    /// <summary>Весь текст: курсор в начало, история отмены очищается, как у AvalonEdit.</summary>
+    public string Text
+    {
+        get => Document.Text;
+        set
+        {
+            Document.Text = value;
+            TextArea.IsUndoEnabled = false;
+            TextArea.IsUndoEnabled = true;
+        }
+    }
 
     public bool IsModified { get; set; }
 

@@ -74,4 +74,14 @@ public class LlmSettingsTests
         Assert.Equal(LlmSettings.DefaultLocalModel().BaseUrl, settings.ActiveEntry.BaseUrl);
         Assert.Equal("system", settings.Theme);
     }
+
+    [Fact]
+    public void UsageCountersSurviveCloneAndCopyFrom()
+    {
+        var live = new LlmSettings();
+        live.Models.Add(new LlmModelEntry { Name = "m", UsageRequests = 3, UsageBytes = 700 });
+        var edited = live.Clone();
+        live.CopyFrom(edited);
+        Assert.Equal((3L, 700L), (live.Models[^1].UsageRequests, live.Models[^1].UsageBytes));
+    }
 }

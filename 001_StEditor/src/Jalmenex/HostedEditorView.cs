@@ -43,7 +43,7 @@ public sealed class EditorPresenter
 
     public EditorPresenter(string text)
     {
-        _editor.Document.Text = text;
+        _editor.Text = text;
         _editor.IsModified = false;
         EditorText = new EditorText(_editor);
         EditorViewModel.SetErrors(StChecker.Check(text));
