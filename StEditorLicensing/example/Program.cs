@@ -1,6 +1,6 @@
 // Пример библиотеки лицензирования: ключ подписи из пароля, лицензия STL1 для отпечатка этого ПК,
 // чтение заголовка, проверка подписи и привязки, вывод данных лицензии.
-//   dotnet run --project 002_StEditorLicensing/example -- [пароль]
+//   dotnet run --project StEditorLicensing/example -- [пароль]
 using StEditor.Licensing;
 
 var password = args.Length > 0 ? args[0] : "example-password";
