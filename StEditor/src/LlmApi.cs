@@ -12,7 +12,7 @@ using System.Threading.Tasks;
 namespace StEditor
 {
     /// <summary>
-    /// Static client for an OpenAI-compatible API; every request goes through PostAsync, which
+    /// Static client for an OpenAI-compatible API; every request goes through SendAsync, which
     /// validates the base URL, applies the timeout and updates the model's usage counters.
     /// </summary>
     public static class LlmApi
@@ -42,13 +42,13 @@ namespace StEditor
             // server's own error text decides whether the field gets dropped.
             var reqObj = new { model = model.Model, messages, max_tokens = maxTokens, temperature = 0.2,
                                chat_template_kwargs = new { enable_thinking = false } };
-            var (body, ok, status) = await PostAsync(model, "/chat/completions", JsonSerializer.Serialize(reqObj), timeoutSec, ct);
+            var (body, ok, status) = await SendAsync(model, "/chat/completions", JsonSerializer.Serialize(reqObj), timeoutSec, ct);
             // Серверы без поддержки chat_template_kwargs отвергают поле с ошибкой —
             // повторяем запрос без него (рассуждения «на максимум»).
             if (!ok && MayRejectThinking(body))
             {
                 var legacyObj = new { model = model.Model, messages, max_tokens = maxTokens, temperature = 0.2 };
-                (body, ok, status) = await PostAsync(model, "/chat/completions", JsonSerializer.Serialize(legacyObj), timeoutSec, ct);
+                (body, ok, status) = await SendAsync(model, "/chat/completions", JsonSerializer.Serialize(legacyObj), timeoutSec, ct);
             }
             // Only the last attempt's status and body are reported, so after a retry the first
             // failure is lost.
@@ -76,13 +76,13 @@ namespace StEditor
             var reqObj = new { model = model.Model, messages = new[] { new { role = "user", content = "Ответь одним словом: ок" } },
                                max_tokens = 16, temperature = 0,
                                chat_template_kwargs = new { enable_thinking = false } };
-            var (body, ok, status) = await PostAsync(model, "/chat/completions", JsonSerializer.Serialize(reqObj), timeoutSec, ct);
+            var (body, ok, status) = await SendAsync(model, "/chat/completions", JsonSerializer.Serialize(reqObj), timeoutSec, ct);
             if (!ok && MayRejectThinking(body))
             {
                 // сервер не знает chat_template_kwargs — повтор без поля (рассуждения остаются)
                 var legacyObj = new { model = model.Model, messages = new[] { new { role = "user", content = "Ответь одним словом: ок" } },
                                       max_tokens = 16, temperature = 0 };
-                (body, ok, status) = await PostAsync(model, "/chat/completions", JsonSerializer.Serialize(legacyObj), timeoutSec, ct);
+                (body, ok, status) = await SendAsync(model, "/chat/completions", JsonSerializer.Serialize(legacyObj), timeoutSec, ct);
             }
             if (!ok) throw ApiFailure(status, model.BaseUrl, body);
             using var doc = ParseResponse(body);
@@ -100,7 +100,7 @@ namespace StEditor
         /// </summary>
         public static async Task<string> ListModelsAsync(LlmModelEntry model, CancellationToken ct = default)
         {
-            var (body, ok, status) = await PostAsync(model, "/models", null, 30, ct, rawBody: false);
+            var (body, ok, status) = await SendAsync(model, "/models", null, 30, ct, rawBody: false);
             if (!ok) throw ApiFailure(status, model.BaseUrl, body);
             return body;
         }
@@ -108,7 +108,7 @@ namespace StEditor
         // Общий POST к /chat/completions и GET /models, а также проверка доступности
         // сервера — работает с любым сервисом, сопоставимым по формату ответа.
         // rawBody=true — тело запроса уже подготовленный JSON; false — GET без тела.
-        private static async Task<(string body, bool ok, HttpStatusCode? status)> PostAsync(
+        private static async Task<(string body, bool ok, HttpStatusCode? status)> SendAsync(
             LlmModelEntry model, string path, string? json, int timeoutSec, CancellationToken ct, bool rawBody = true)
         {
             // Only absolute http/https URLs are accepted; this check runs before the usage
