@@ -592,8 +592,8 @@ SYS.TOGGLE(I:BOOL, Reset:BOOL -> Q:BOOL)
     {
         get
         {
-            var a = Models.FirstOrDefault(m => string.Equals(m.Name, ActiveModel, StringComparison.OrdinalIgnoreCase));
-            if (a is not null) return a;
+            var active = Models.FirstOrDefault(m => string.Equals(m.Name, ActiveModel, StringComparison.OrdinalIgnoreCase));
+            if (active is not null) return active;
             if (Models.Count == 0) Models.Add(DefaultLocalModel());
             ActiveModel = Models[0].Name;
             return Models[0];
@@ -913,8 +913,8 @@ SYS.TOGGLE(I:BOOL, Reset:BOOL -> Q:BOOL)
         if (AppEdition.IsSimple) return;
         // Entries are matched by BaseUrl and Model, not Name, so renamed entries are not added
         // again. Repeated calls add nothing new.
-        string[] mamoja = ["mimo-v2.5", "glm-5.3-flash"];
-        foreach (var model in mamoja)
+        string[] bothubModels = ["mimo-v2.5", "glm-5.3-flash"];
+        foreach (var model in bothubModels)
         {
             // BaseUrl is compared exactly, so a trailing slash makes an entry count as missing.
             if (!Models.Any(m => string.Equals(m.BaseUrl, BothubBaseUrl, StringComparison.OrdinalIgnoreCase) &&
