@@ -46,7 +46,7 @@ public partial class MainWindow : Window
     private readonly DispatcherTimer _sessionTimer;
     private bool _sessionDirty = true;
     private int? _errorFilteringIndex;
-    private bool _loadedFromCommandLine;
+    private bool _startupHandled;
     private bool _closeAfterRegistrationReset;
     private FindReplaceDialog? _findDialog;
     private string? _findTerm;
@@ -78,8 +78,8 @@ public partial class MainWindow : Window
     {
         // Loaded can fire again when the window is re-shown, so the command line or session is
         // handled only once.
-        if (_loadedFromCommandLine) return;
-        _loadedFromCommandLine = true;
+        if (_startupHandled) return;
+        _startupHandled = true;
         var args = Environment.GetCommandLineArgs();
         // A command-line path takes priority over the saved session. A path that is neither a
         // folder nor a file opens nothing, and the session is not restored.
@@ -89,7 +89,7 @@ public partial class MainWindow : Window
             if (Directory.Exists(arg))
             {
                 var stFiles = Directory.EnumerateFiles(arg, "*.st").OrderBy(f => f, StringComparer.OrdinalIgnoreCase).ToList();
-                OpenProject(stFiles.ToList());
+                OpenProject(stFiles);
             }
             else if (File.Exists(arg))
             {
@@ -752,10 +752,10 @@ public partial class MainWindow : Window
 
             // The view model can also be reached through the list's own DataContext. Both routes
             // are cleared, as in the hooking code.
-            if ((FindCountTextBlock(errorsList, "CurrentErrorsCountMessage")?.DataContext ?? errorsList.DataContext) is INotifyPropertyChanged viewModels)
+            if ((FindCountTextBlock(errorsList, "CurrentErrorsCountMessage")?.DataContext ?? errorsList.DataContext) is INotifyPropertyChanged listViewModel)
             {
-                RemovePropertyChangedHandlers(viewModels);
-                _hookedErrorFilters.Remove(viewModels);
+                RemovePropertyChangedHandlers(listViewModel);
+                _hookedErrorFilters.Remove(listViewModel);
             }
         }
         var editor = FindEditor(hosted);
@@ -874,8 +874,7 @@ public partial class MainWindow : Window
         if (editor is null || !editor.TextArea.IsKeyboardFocusWithin) return;
         // In a read-only editor, paste, cut, redo and undo are swallowed, while copy and
         // select-all still work.
-        bool isReadOnly = editor.IsReadOnly && e.Key is (Key.V or Key.X or Key.Y or Key.Z);
-        if (isReadOnly) { e.Handled = true; return; }
+        if (editor.IsReadOnly && e.Key is (Key.V or Key.X or Key.Y or Key.Z)) { e.Handled = true; return; }
 
         // ApplicationCommands.* сами проверяют доступность действия.
         try
@@ -1354,7 +1353,7 @@ public partial class MainWindow : Window
             if (!DemoUsage.TryConsume())
             {
                 StatusText.Text = "Демо-версия: лимит вызовов ИИ исчерпан";
-                AddVisibleLogEntry($"Демо-версия: использованы все {5} вызовов ИИ — требуется лицензия");
+                AddVisibleLogEntry($"Демо-версия: использованы все {DemoUsage.Limit} вызовов ИИ — требуется лицензия");
                 var licenseWindow = new LicenseWindow { Owner = this };
                 licenseWindow.ShowDialog();
                 // After the license window, the request goes ahead only if activation succeeded;
@@ -1366,7 +1365,7 @@ public partial class MainWindow : Window
                 int left = DemoUsage.Remaining;
                 // The remaining-attempts warning is shown only when two or fewer are left.
                 if (left <= 2)
-                    AddVisibleLogEntry($"Демо-версия: осталось вызовов ИИ — {left} из {5}");
+                    AddVisibleLogEntry($"Демо-версия: осталось вызовов ИИ — {left} из {DemoUsage.Limit}");
             }
         }
 
